@@ -1,0 +1,9 @@
+namespace Locus.NetMessage
+{
+	public interface INetListener
+	{
+		void OnConnected();
+
+		void OnDisconnected(string reason);
+	}
+}

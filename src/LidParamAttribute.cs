@@ -1,0 +1,8 @@
+using System;
+
+namespace Locus.NetMessage
+{
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+    public class LidParamAttribute : Attribute {
+    }
+}
