@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Lidgren.Network;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
@@ -84,6 +85,7 @@ namespace Locus.NetMessage
 
             oldReachability = Application.internetReachability;
 
+            NetMethod.CollectMethodInfo(listener.GetType());
             var outMsg = client.CreateMessage();
             outMsg.Write(introMsg);
             outMsg.Write(devToken);

@@ -1,3 +1,5 @@
+using Lidgren.Network;
+
 namespace Locus.NetMessage
 {
     public static class NetConnectionExtension

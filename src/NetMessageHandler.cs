@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Lidgren.Network;
 
 namespace Locus.NetMessage
 {

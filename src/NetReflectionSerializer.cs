@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Lidgren.Network;
 
 namespace Locus.NetMessage
 {
@@ -47,7 +48,7 @@ namespace Locus.NetMessage
 
             return (msg) =>
             {
-                var ret = default(T) != null ? default(T) : new T();
+                object ret = default(T) != null ? default(T) : new T();
 
                 for (int i = 0; i < setterArr.Length; i++)
                 {
@@ -61,7 +62,7 @@ namespace Locus.NetMessage
                     }
                 }
 
-                return ret;
+                return (T) ret;
             };
         }
 
@@ -112,11 +113,11 @@ namespace Locus.NetMessage
                 {
                     if (getterArr[i] is PropertyInfo)
                     {
-                        NetSerializers.Serialize(msg, ((PropertyInfo) getterArr[i]).GetValue(target, null));
+                        NetSerializers.Serialize(msg, ((PropertyInfo) getterArr[i]).GetValue(target, null), typeArr[i]);
                     }
                     else
                     {
-                        NetSerializers.Serialize(msg, ((FieldInfo) getterArr[i]).GetValue(target));
+                        NetSerializers.Serialize(msg, ((FieldInfo) getterArr[i]).GetValue(target), typeArr[i]);
                     }
                 }
             });

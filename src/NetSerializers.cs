@@ -13,6 +13,22 @@ namespace Locus.NetMessage
 		private static Dictionary<Type, ReadWriteDelegate> readwriteDic = new Dictionary<Type, ReadWriteDelegate>();
 		private static List<Type> unSupportedTypes = new List<Type>();
 
+		static NetSerializers()
+		{
+			AddSerializer(msg => msg.ReadBoolean(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadByte(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadSByte(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadInt16(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadUInt16(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadInt32(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadUInt32(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadInt64(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadUInt64(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadSingle(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadDouble(), (value, msg) => msg.Write(value));
+			AddSerializer(msg => msg.ReadString(), (value, msg) => msg.Write(value));
+		}
+
 		public static void AddSerializer<T>(Func<NetIncomingMessage, T> readDelegate, Action<T, NetOutgoingMessage> writeDelegate)
 		{
 			Type typeFromHandle = typeof(T);

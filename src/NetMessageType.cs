@@ -1,0 +1,9 @@
+namespace Locus.NetMessage
+{
+    public enum NetMessageType : byte
+    {
+        RPC,
+        OPR,
+        OPRResponse
+    }
+}
