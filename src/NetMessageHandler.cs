@@ -74,7 +74,7 @@ namespace Locus.NetMessage
             var parameters = new object[info.parameters.Length];
 
             var paramLength = 0;
-            ReturnResponseBase responseObj = null;
+            ReturnResponseBase responseObj = new ReturnResponseBase();
             if (info.haveReturnResponse)
             {
                 paramLength = info.parameters.Length - 1;

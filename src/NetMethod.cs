@@ -61,6 +61,7 @@ namespace Locus.NetMessage
                             info.responseCtor = () => { return (ReturnResponseBase) Activator.CreateInstance(lastParamType); };
                         }
                     }
+                    info.haveReturnResponse = info.responseCtor != null;
 
                     dic.Add(hash, info);
                 }

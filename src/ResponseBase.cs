@@ -133,7 +133,7 @@ namespace Locus.NetMessage
     public class ReturnResponseBase
     {
         private sbyte returnCode;
-        protected object[] returnObjArr;
+        protected object[] returnObjArr = new object[0];
         public sbyte ReturnCode { get { return returnCode; } }
         public object[] GetReturnObjArr() { return returnObjArr; }
     }

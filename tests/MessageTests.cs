@@ -11,13 +11,16 @@ namespace Locus.NetMessage.Tests
         public void OprIsAnsweredFromTheReturnValue()
         {
             NetSerializers.AddSerializerWithReflection<Stats>();
-            var (_, _, conn) = Net.Connect();
+            var (_, listener, conn) = Net.Connect();
 
             var stats = Net.Answered(conn.SendOPR<bool, int, string>("Measure", 3));
             Assert.True(stats.IsSucceeded);
             Assert.True(stats.Result1);
             Assert.Equal(30, stats.Result2);
             Assert.Equal("level 3", stats.Result3);
+
+            Assert.True(Net.Answered(conn.SendOPR<object, object, object>("Note", "void", 1)).IsSucceeded);
+            Assert.Equal(new[] { "void1" }, listener.heard);
         }
 
         [Fact]
@@ -39,12 +42,15 @@ namespace Locus.NetMessage.Tests
         [Fact]
         public void CoroutineOprIsAnsweredWhenItEnds()
         {
-            var (_, _, conn) = Net.Connect();
+            var (_, listener, conn) = Net.Connect();
             var started = UnityEngine.Time.realtimeSinceStartup;
 
             var slept = Net.Answered(conn.SendOPREncrypted<string>("Slow", 0.3f));
             Assert.Equal("slept", slept.Result);
             Assert.True(UnityEngine.Time.realtimeSinceStartup - started >= 0.3f);
+
+            Assert.True(Net.Answered(conn.SendOPREncrypted<object>("NoteLater", "reply")).IsSucceeded);
+            Assert.Equal(new[] { "later reply" }, listener.heard);
         }
 
         [Fact]
