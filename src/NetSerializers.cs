@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using Lidgren.Network;
 
@@ -31,16 +33,14 @@ namespace Locus.NetMessage
 
 		public static void AddSerializer<T>(Func<NetIncomingMessage, T> readDelegate, Action<T, NetOutgoingMessage> writeDelegate)
 		{
-			Type typeFromHandle = typeof(T);
-			Type typeFromHandle2 = typeof(List<T>);
-			if (readwriteDic.ContainsKey(typeFromHandle))
+			Type type = typeof(T);
+			Type listType = typeof(List<T>);
+			if (readwriteDic.ContainsKey(type))
 			{
 				return;
 			}
-			if (default(T) == null && typeFromHandle != typeof(string))
+			if (default(T) == null && type != typeof(string))
 			{
-				Dictionary<Type, ReadWriteDelegate> dictionary = readwriteDic;
-				Type key = typeFromHandle;
 				OnReadMsg readMsg = delegate(NetIncomingMessage msg)
 				{
 					if (msg.ReadBoolean())
@@ -51,14 +51,14 @@ namespace Locus.NetMessage
 				};
 				OnWriteMsg writeMsg = delegate(object obj, NetOutgoingMessage msg)
 				{
-					bool value = obj != null;
-					msg.Write(value);
-					if (value)
+					bool hasValue = obj != null;
+					msg.Write(hasValue);
+					if (hasValue)
 					{
 						writeDelegate((T)obj, msg);
 					}
 				};
-				dictionary.Add(key, new ReadWriteDelegate
+				readwriteDic.Add(type, new ReadWriteDelegate
 				{
 					readMsg = readMsg,
 					writeMsg = writeMsg
@@ -66,31 +66,29 @@ namespace Locus.NetMessage
 			}
 			else
 			{
-				Dictionary<Type, ReadWriteDelegate> dictionary2 = readwriteDic;
-				Type key2 = typeFromHandle;
-				OnReadMsg readMsg2 = delegate(NetIncomingMessage msg)
+				OnReadMsg readMsg = delegate(NetIncomingMessage msg)
 				{
 					return readDelegate(msg);
 				};
-				OnWriteMsg writeMsg2 = delegate(object obj, NetOutgoingMessage msg)
+				OnWriteMsg writeMsg = delegate(object obj, NetOutgoingMessage msg)
 				{
 					writeDelegate((T)obj, msg);
 				};
-				dictionary2.Add(key2, new ReadWriteDelegate
+				readwriteDic.Add(type, new ReadWriteDelegate
 				{
-					readMsg = readMsg2,
-					writeMsg = writeMsg2
+					readMsg = readMsg,
+					writeMsg = writeMsg
 				});
 			}
-			readwriteDic.Add(typeFromHandle2, new ReadWriteDelegate
+			readwriteDic.Add(listType, new ReadWriteDelegate
 			{
 				readMsg = delegate(NetIncomingMessage msg)
 				{
 					if (msg.ReadBoolean())
 					{
-						int num2 = ReadElementCount(msg);
+						int count = ReadElementCount(msg);
 						List<T> list = new List<T>();
-						for (int j = 0; j < num2; j++)
+						for (int j = 0; j < count; j++)
 						{
 							list.Add(readDelegate(msg));
 						}
@@ -100,15 +98,15 @@ namespace Locus.NetMessage
 				},
 				writeMsg = delegate(object obj, NetOutgoingMessage msg)
 				{
-					bool value2 = obj != null;
-					msg.Write(value2);
-					if (value2)
+					bool hasValue = obj != null;
+					msg.Write(hasValue);
+					if (hasValue)
 					{
-						List<T> list2 = (List<T>)obj;
-						msg.Write(list2.Count);
-						for (int i = 0; i < list2.Count; i++)
+						List<T> list = (List<T>)obj;
+						msg.Write(list.Count);
+						for (int i = 0; i < list.Count; i++)
 						{
-							writeDelegate(list2[i], msg);
+							writeDelegate(list[i], msg);
 						}
 					}
 				}
@@ -126,17 +124,17 @@ namespace Locus.NetMessage
 			{
 				t = target.GetType();
 			}
-			if (readwriteDic.TryGetValue(t, out ReadWriteDelegate value))
+			if (readwriteDic.TryGetValue(t, out ReadWriteDelegate delegates))
 			{
-				value.writeMsg(target, msg);
+				delegates.writeMsg(target, msg);
 			}
 			else if (t.IsEnum)
 			{
 				msg.Write(Convert.ToByte(target));
 			}
-			else if (TryGetDictionaryDelegates(t, out value))
+			else if (TryGetDictionaryDelegates(t, out delegates))
 			{
-				value.writeMsg(target, msg);
+				delegates.writeMsg(target, msg);
 			}
 			else
 			{
@@ -146,17 +144,17 @@ namespace Locus.NetMessage
 
 		public static object Deserialize(this NetIncomingMessage msg, Type t)
 		{
-			if (readwriteDic.TryGetValue(t, out ReadWriteDelegate value))
+			if (readwriteDic.TryGetValue(t, out ReadWriteDelegate delegates))
 			{
-				return value.readMsg(msg);
+				return delegates.readMsg(msg);
 			}
 			if (t.IsEnum)
 			{
 				return Enum.ToObject(t, msg.ReadByte());
 			}
-			if (TryGetDictionaryDelegates(t, out value))
+			if (TryGetDictionaryDelegates(t, out delegates))
 			{
-				return value.readMsg(msg);
+				return delegates.readMsg(msg);
 			}
 			NetDebug.Log("Type deserializer not found : " + t);
 			return null;
@@ -165,7 +163,7 @@ namespace Locus.NetMessage
 		private static bool TryGetDictionaryDelegates(Type t, out ReadWriteDelegate delegates)
 		{
 			delegates = null;
-			if (!NetMessageUtility.IsDictionary(t))
+			if (!t.IsDictionary())
 			{
 				return false;
 			}
@@ -192,12 +190,11 @@ namespace Locus.NetMessage
 			}
 			else if (!readwriteDic.TryGetValue(keyType, out keyDelegates))
 			{
-				List<Type> list = unSupportedTypes;
-				List<Type> list2 = new List<Type>(list);
-				if (!list2.Contains(t))
+				List<Type> newTypes = new List<Type>(unSupportedTypes);
+				if (!newTypes.Contains(t))
 				{
-					list2.Add(t);
-					Interlocked.Exchange(ref unSupportedTypes, list2);
+					newTypes.Add(t);
+					Interlocked.Exchange(ref unSupportedTypes, newTypes);
 				}
 				return false;
 			}
@@ -218,52 +215,50 @@ namespace Locus.NetMessage
 			}
 			else if (!readwriteDic.TryGetValue(valueType, out valueDelegates))
 			{
-				List<Type> list3 = unSupportedTypes;
-				List<Type> list4 = new List<Type>(list3);
-				if (!list4.Contains(t))
+				List<Type> newTypes = new List<Type>(unSupportedTypes);
+				if (!newTypes.Contains(t))
 				{
-					list4.Add(t);
-					Interlocked.Exchange(ref unSupportedTypes, list4);
+					newTypes.Add(t);
+					Interlocked.Exchange(ref unSupportedTypes, newTypes);
 				}
 				return false;
 			}
 			delegates = new ReadWriteDelegate();
 			delegates.writeMsg = delegate(object obj, NetOutgoingMessage outMsg)
 			{
-				bool value = obj != null;
-				outMsg.Write(value);
-				if (value)
+				bool hasValue = obj != null;
+				outMsg.Write(hasValue);
+				if (hasValue)
 				{
-					System.Collections.IDictionary dictionary = (System.Collections.IDictionary)obj;
+					IDictionary dictionary = (IDictionary)obj;
 					outMsg.Write(dictionary.Count);
-					foreach (System.Collections.DictionaryEntry item in dictionary)
+					foreach (DictionaryEntry item in dictionary)
 					{
 						keyDelegates.writeMsg(item.Key, outMsg);
 						valueDelegates.writeMsg(item.Value, outMsg);
 					}
 				}
 			};
-			System.Reflection.ConstructorInfo cTor = t.GetConstructor(Type.EmptyTypes);
+			ConstructorInfo cTor = t.GetConstructor(Type.EmptyTypes);
 			delegates.readMsg = delegate(NetIncomingMessage inMsg)
 			{
 				if (inMsg.ReadBoolean())
 				{
-					System.Collections.IDictionary dictionary2 = (System.Collections.IDictionary)cTor.Invoke(null);
-					int num = ReadElementCount(inMsg);
-					for (int i = 0; i < num; i++)
+					IDictionary dictionary = (IDictionary)cTor.Invoke(null);
+					int count = ReadElementCount(inMsg);
+					for (int i = 0; i < count; i++)
 					{
-						dictionary2.Add(keyDelegates.readMsg(inMsg), valueDelegates.readMsg(inMsg));
+						dictionary.Add(keyDelegates.readMsg(inMsg), valueDelegates.readMsg(inMsg));
 					}
-					return dictionary2;
+					return dictionary;
 				}
 				return null;
 			};
-			Dictionary<Type, ReadWriteDelegate> dictionary3 = readwriteDic;
-			Dictionary<Type, ReadWriteDelegate> dictionary4 = new Dictionary<Type, ReadWriteDelegate>(dictionary3);
-			if (!dictionary4.ContainsKey(t))
+			Dictionary<Type, ReadWriteDelegate> newDic = new Dictionary<Type, ReadWriteDelegate>(readwriteDic);
+			if (!newDic.ContainsKey(t))
 			{
-				dictionary4.Add(t, delegates);
-				Interlocked.Exchange(ref readwriteDic, dictionary4);
+				newDic.Add(t, delegates);
+				Interlocked.Exchange(ref readwriteDic, newDic);
 			}
 			return true;
 		}
