@@ -117,7 +117,7 @@ namespace Locus.NetMessage
             {
                 if (currentReachability != NetworkReachability.NotReachable)
                 {
-                    client.SetRetryConnectGlue((byte) 3);
+                    client.SetRetryConnectGlue(3);
                 }
 
                 oldReachability = currentReachability;
@@ -178,12 +178,12 @@ namespace Locus.NetMessage
                             break;
                         case NetConnectionStatus.Disconnected:
                             ResponseBase.HandleOPRDisconnectError(msg.SenderConnection);
-                            var wrapper1 = msg.SenderConnection.Tag as PeerBase;
-                            if (wrapper1 != null)
+                            var disconnectedPeer = msg.SenderConnection.Tag as PeerBase;
+                            if (disconnectedPeer != null)
                             {
-                                wrapper1.listener.OnDisconnected(msg.ReadString());
+                                disconnectedPeer.listener.OnDisconnected(msg.ReadString());
                                 msg.SenderConnection.Tag = null;
-                                PeerBase.Recycle(wrapper1);
+                                PeerBase.Recycle(disconnectedPeer);
                             }
 
                             break;

@@ -108,7 +108,7 @@ namespace Locus.NetMessage
                     responseMsg.Write((byte) NetMessageType.OPRResponse);
                     responseMsg.Write(reqId);
                     responseMsg.Write(responseObj.ReturnCode);
-                    if (responseObj.ReturnCode == 0)
+                    if (responseObj.ReturnCode == (sbyte) OPRErrorCode.Ok)
                     {
                         var returns = responseObj.GetReturnObjArr();
 
@@ -136,7 +136,7 @@ namespace Locus.NetMessage
                 info.handler.Invoke(peer, parameters);
 
                 responseMsg.Write(responseObj.ReturnCode);
-                if (responseObj.ReturnCode == 0)
+                if (responseObj.ReturnCode == (sbyte) OPRErrorCode.Ok)
                 {
                     var returns = responseObj.GetReturnObjArr();
 
@@ -158,7 +158,7 @@ namespace Locus.NetMessage
                 var returnValue = info.handler.Invoke(peer, parameters);
                 responseMsg.Write((byte) NetMessageType.OPRResponse);
                 responseMsg.Write(reqId);
-                responseMsg.Write((sbyte) 0);
+                responseMsg.Write((sbyte) OPRErrorCode.Ok);
                 NetSerializers.Serialize(responseMsg, returnValue, info.method.ReturnType);
 
                 if (msg.WasEncrytped)
@@ -176,7 +176,7 @@ namespace Locus.NetMessage
             next();
         }
 
-        private static void SendFailedOPR(NetIncomingMessage msg, int reqId, sbyte returnCode = (sbyte) -1)
+        private static void SendFailedOPR(NetIncomingMessage msg, int reqId, sbyte returnCode = (sbyte) OPRErrorCode.ServerError)
         {
             var outMsg = msg.SenderConnection.Peer.CreateMessage();
             outMsg.Write((byte) NetMessageType.OPRResponse);
