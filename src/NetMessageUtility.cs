@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Locus.NetMessage
 {
@@ -11,7 +12,7 @@ namespace Locus.NetMessage
                 return false;
             }
 
-            return typeof(System.Collections.Generic.Dictionary<,>) == t.GetGenericTypeDefinition();
+            return typeof(Dictionary<,>) == t.GetGenericTypeDefinition();
         }
     }
 }
